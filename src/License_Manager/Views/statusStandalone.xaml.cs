@@ -1,0 +1,226 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using SentinelRMSCore;
+using SentinelRMSInit;
+using License_Manager.error;
+using License_Manager.Properties;
+
+
+namespace License_Manager.Views
+{
+  public partial class statusStandalone : System.Windows.Controls.UserControl
+  {
+    private RMSDKCore _rmsInstance = new RMSDKCore();
+    /// <summary>
+    /// This holds the handles of the seats granted by the last Use, and they are released on
+    /// Release or unload. It stays null until a Use finishes without error.
+    /// </summary>
+    private List<int> _licHandles;
+
+
+    BackgroundWorker workerRequestLic = new BackgroundWorker();
+
+
+
+
+    private DispatcherTimer _timer = new DispatcherTimer();
+
+    public statusStandalone()
+    {
+      Utils.LogMessage("Screen: Status (Standalone)");
+      this.InitializeComponent();
+      _timer.Tick += new EventHandler(dispatcherTimer_Tick);
+      // licenseRenewalInterval is read as whole seconds; for example, a setting of 300 gives a
+      // five-minute tick.
+      _timer.Interval = new TimeSpan(0, 0, (int)License_Manager.Properties.Settings.Default.licenseRenewalInterval);
+      // The timer starts when the control is constructed if keepAlive is set, whether or not the
+      // checkbox is checked.
+      if (License_Manager.Properties.Settings.Default.keepAlive) { _timer.Start(); }
+
+      workerRequestLic.DoWork += new DoWorkEventHandler(workerRequestLic_DoWork);
+      workerRequestLic.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerRequestList_RunWorkerCompleted);
+    }
+
+    private void UserControl_Loaded(object sender, RoutedEventArgs e)
+    {
+      getLicenses(false);
+
+      // The core instance is replaced after the first listing, so the handles and cleanup on this
+      // screen go through the instance returned here.
+      _rmsInstance = Utils.InitializeContactServer(License_Manager.Properties.Settings.Default.licenseServerAddress);
+
+    }
+    private void btnRefresh_Click(object sender, RoutedEventArgs e)
+    {
+      getLicenses(false);
+    }
+    private void btnUse_Click(object sender, RoutedEventArgs e)
+    {
+      btnUse.IsEnabled = false;
+      btnRelease.IsEnabled = false;
+      // Buttons stay disabled until the worker completes so that a second request cannot overlap
+      // the first.
+      workerRequestLic.RunWorkerAsync(gridLicenses.Items.SourceCollection);
+    }
+
+    private void workerRequestLic_DoWork(object sender, DoWorkEventArgs e)
+    {
+      // The argument must be the List set as ItemsSource by getLicenses; the cast fails if it is
+      // any other collection.
+      List<licenseInformation> licInfo = (List<licenseInformation>)e.Argument;
+      uint returnValue = 0;
+      uint numLicenses = 0;
+      int pLicenseHandle = 0;
+      List<int> licHandles = new List<int>();
+      Object pWarningStatus = null;
+      int itemCount = 1;
+      RMSDKInit rmsInitLib = new RMSDKInit();
+      foreach (licenseInformation li in licInfo)
+      {
+        try
+        {
+          numLicenses = 1;
+          // The standalone system is initialised again for each feature, using a fresh GUID each
+          // time, before the seat is requested.
+          returnValue = rmsInitLib.sntlInitStandaloneSystem(System.Guid.NewGuid().ToString(), li.featureName, li.featureVersion);
+          returnValue = _rmsInstance.LSRequest("", "", li.featureName, li.featureVersion, ref numLicenses, "", ref pWarningStatus, ref pLicenseHandle);
+          // A handle is kept only on success, so a non-success return value adds no handle and
+          // sets no error text.
+          if (returnValue == Constants.RMS_SUCCESS)
+          {
+            licHandles.Add(pLicenseHandle);
+            // licensesInUse is changed on the worker thread; the grid only shows it after
+            // getLicenses rebinds in RunWorkerCompleted.
+            li.licensesInUse += (int)numLicenses;
+          }
+        }
+        catch (SentinelRMSInit.RMSException.RMSLicenseInitializationException initEx)
+        {
+          li.errorRequesting = true;
+          li.errorRequestInfo = initEx.getErrorMessage().Replace("UNKNOWN", li.featureName + " " + li.featureVersion);
+        }
+        catch (SentinelRMSCore.RMSException.RMSLicenseCoreException ex)
+        {
+          li.errorRequesting = true;
+          li.errorRequestInfo = ex.getErrorMessage().Replace("UNKNOWN", li.featureName + " " + li.featureVersion);
+        }
+        itemCount++;
+      }
+      e.Result = licHandles;
+    }
+
+
+    private void workerRequestList_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    {
+      if (e.Error == null)
+      {
+        // Handles from an earlier Use are overwritten here, not merged.
+        _licHandles = (List<int>)e.Result;
+        getLicenses(true);
+      }
+      btnUse.IsEnabled = true;
+      btnRelease.IsEnabled = true;
+    }
+
+    private void gridStatus_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    {
+    }
+    private void getLicenses(bool maintainRequestErrors)
+    {
+      List<licenseInformation> features = null;
+      try
+      {
+        features = Utils.getFeatures();
+      }
+      catch (SentinelRMSCore.RMSException.RMSLicenseCoreException rmsEx)
+      {
+        uint errorCode = rmsEx.getErrorCode();
+        if (errorCode != 10)
+        {
+          Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
+        }
+      }
+      // After a Use, the request errors from the old items are copied onto the freshly loaded
+      // items so they stay visible.
+      if (maintainRequestErrors && gridLicenses.ItemsSource != null)
+      {
+        foreach (licenseInformation feature in gridLicenses.ItemsSource)
+        {
+          if (feature.errorRequesting == true)
+          {
+            // This assumes the feature still appears in the new listing; if features is null or
+            // the match is missing, this throws.
+            licenseInformation l = features.Find(i => i.featureName == feature.featureName && i.featureVersion == feature.featureVersion);
+            l.errorRequesting = feature.errorRequesting;
+            l.errorRequestInfo = feature.errorRequestInfo;
+          }
+        }
+
+      }
+      gridLicenses.ItemsSource = features;
+      gridLicenses.UnselectAll();
+      btnRefresh.IsEnabled = true;
+      btnUse.IsEnabled = true;
+    }
+
+
+    private void UserControl_Unloaded(object sender, RoutedEventArgs e)
+    {
+      // Held seats are released one at a time, with one license per handle, before cleanup.
+      if (_licHandles != null)
+      {
+        foreach (int h in _licHandles)
+        {
+          _rmsInstance.LSRelease(h, 1, "");
+        }
+      }
+      _rmsInstance.VLScleanup();
+    }
+
+
+    private void btnRelease_Click(object sender, System.Windows.RoutedEventArgs e)
+    {
+
+      releaseAll();
+
+    }
+
+    private void releaseAll()
+    {
+      if (_licHandles != null)
+      {
+        for (int i = 0; i < _licHandles.Count; i++)
+        {
+          _rmsInstance.LSRelease(_licHandles[i], 1, "");
+        }
+      }
+      // Handles are cleared even if a release call throws partway through.
+      _licHandles = new List<int>();
+      getLicenses(false);
+    }
+
+    private void dispatcherTimer_Tick(object sender, EventArgs e)
+    {
+      keepAlive();
+    }
+
+    private void chkKeepAlive_Changed(object sender, RoutedEventArgs e)
+    {
+      if (((System.Windows.Controls.CheckBox)sender).IsChecked == true)
+      {
+        _timer.Start();
+      }
+      else
+      {
+        _timer.Stop();
+      }
+
+
+    }
+
+  }
+}
