@@ -11,6 +11,7 @@ namespace License_Manager
         [Description("Activate")] activate,
         [Description("Manage")] manage,
         [Description("Status")] status,
+        [Description("Status (network)")] statusNetwork,
         [Description("Revoke")] revoke,
         [Description("Usage information")] usage,
         [Description("Support")] support,

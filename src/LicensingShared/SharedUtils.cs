@@ -279,7 +279,7 @@ namespace LicensingShared
             return makeup;
         }
 
-        public static string GetFormattedLockingCode(uint lockSelectors, uint lockSelector, string commonName, System.Action<com.sntl.licensing.Attribute> SetAppContext)
+        public static string GetFormattedLockingCode(uint lockSelectors, uint lockSelector, string commonName, System.Action<com.sntl.licensing.Attribute> SetAppContext = null)
         {
             // Only bits present in the selector mask produce output; otherwise returns an empty
             // string.
