@@ -13,14 +13,12 @@ using System.Linq;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Shapes;
-using onlinelicensing;
 using System.Configuration;
 using com.sntl.licensing;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using License_Manager.Views;
-using License_Manager.Models;
 using Microsoft.Win32;
 using System.Xaml;
 using System.Threading;
@@ -178,6 +176,7 @@ namespace License_Manager
                     value = eViews.statusNetwork.ToString();
                 }
                 SetValue(currentViewProperty, value);
+                showView(value);
             }
         }
         public static DependencyProperty currentViewProperty =
@@ -186,6 +185,42 @@ namespace License_Manager
         public void setCurrentView(eViews view)
         {
             this.currentView = view.ToString();
+        }
+
+        /// <summary>
+        /// Puts the page for the view name into contentPage. The Activate page follows
+        /// activationCode, and the Settings page's changes reach the Settings_...Changed handlers.
+        /// </summary>
+        private void showView(string view)
+        {
+            if (view == eViews.activate.ToString())
+            {
+                var activate = new Views.Activate();
+                activate.SetBinding(Views.Activate.activationCodeProperty, new System.Windows.Data.Binding("activationCode") { Source = this });
+                contentPage.Content = activate;
+            }
+            else if (view == eViews.manage.ToString())
+                contentPage.Content = new Manage();
+            else if (view == eViews.statusNetwork.ToString())
+                contentPage.Content = new statusNetwork();
+            else if (view == eViews.revoke.ToString())
+                contentPage.Content = new Revoke();
+            else if (view == eViews.usage.ToString())
+                contentPage.Content = new Usage();
+            else if (view == "licServerStatus")
+                contentPage.Content = new statusLicServer();
+            else if (view == eViews.support.ToString())
+                contentPage.Content = new Support();
+            else if (view == eViews.settings.ToString())
+            {
+                var settings = new Views.Settings();
+                settings.licenseServerChanged += Settings_licenseServerChanged;
+                settings.activationServerChanged += Settings_activationServerChanged;
+                settings.logFilePathChanged += Settings_logFilePathChanged;
+                settings.lockSelectorChanged += Settings_lockSelectorChanged;
+                settings.useEMSChanged += Settings_useEMSChanged;
+                contentPage.Content = settings;
+            }
         }
 
         BackgroundWorker bgCheckLicServer = new BackgroundWorker();
