@@ -256,9 +256,10 @@ namespace License_Manager.Views
                 // This changes the locking code globally for the process so the spaced-out code
                 // below matches the criteria the server expects; the finally block restores it.
                 Utils.setLockingCode(selector, true);
-                // This overwrites the locking code chosen in the first stage, including one typed
-                // for another computer, with the code computed for this selector.
-                param.lockingCode = Utils.getSpacedOutLockingCode(selector);
+                // The code for this computer is recomputed for this selector; a code typed for
+                // another computer is kept.
+                if (param.thisComputer)
+                    param.lockingCode = Utils.getSpacedOutLockingCode(selector);
                 param.lockSelector = selector;
 
                 //Check to see if license already exists
@@ -360,7 +361,7 @@ namespace License_Manager.Views
                 
                 //do activation
                 workerActivate.ReportProgress(50, "Starting activation...");
-                string bulkActXML = string.Format(SharedUtils.activationXMLformatString, lockingCode, param.lockSelector, param.lockingCode,
+                string bulkActXML = string.Format(SharedUtils.activationXMLformatString, lockingCode, ((uint)param.lockSelector).ToString("X"), param.lockingCode,
                     System.Net.Dns.GetHostName());
                 uri = Utils.FormURI("ems/api/v5/activations/bulkActivate", "");
                 var bulkActRes = emsSite.HttpPost(uri, lockingCode, bulkActXML);

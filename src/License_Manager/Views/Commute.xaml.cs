@@ -118,10 +118,26 @@ namespace License_Manager.Views
     private void getStandAloneLicenses()
     {
       List<licenseInformation> features = null;
-      ListCollectionView ff = new ListCollectionView(features);
-      ff.Filter = filterCommutedLicense;
-      gridCommutedLicenses.ItemsSource = ff;
-      gridCommutedLicenses.UnselectAll();
+      try
+      {
+        features = Utils.getFeatures();
+      }
+      catch (SentinelRMSCore.RMSException.RMSLicenseCoreException rmsEx)
+      {
+        uint errorCode = rmsEx.getErrorCode();
+        if (errorCode != 10)
+        {
+          Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
+        }
+      }
+
+      if (features != null && features.Count > 0)
+      {
+        ListCollectionView ff = new ListCollectionView(features);
+        ff.Filter = filterCommutedLicense;
+        gridCommutedLicenses.ItemsSource = ff;
+        gridCommutedLicenses.UnselectAll();
+      }
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using com.sntl.licensing;
-using Sentinel.Services.Common;
 using System.Xml.Linq;
 using System.Xml;
 using System.ComponentModel;
@@ -55,6 +54,18 @@ namespace License_Manager.Views
             workerRevoke.DoWork += new DoWorkEventHandler(workerRevoke_DoWork);
             workerRevoke.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerRevoke_RunWorkerCompleted);
             workerRevoke.ProgressChanged += new ProgressChangedEventHandler(workerRevoke_ProgressChanged);
+
+            workerGetPermissionTicket.DoWork += new DoWorkEventHandler(workerGetPermissionTicket_DoWork);
+            workerGetPermissionTicket.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerGetPermissionTicket_RunWorkerCompleted);
+            workerGetPermissionTicket.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
+
+            workerRevokeByPermissionTicket.DoWork += new DoWorkEventHandler(workerRevokeByPermissionTicket_DoWork);
+            workerRevokeByPermissionTicket.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerRevokeByPermissionTicket_RunWorkerCompleted);
+            workerRevokeByPermissionTicket.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
+
+            workerUploadRevocationReceipt.DoWork += new DoWorkEventHandler(workerUploadRevocationReceipt_DoWork);
+            workerUploadRevocationReceipt.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerUploadRevocationReceipt_RunWorkerCompleted);
+            workerUploadRevocationReceipt.ProgressChanged += new ProgressChangedEventHandler(worker_ProgressChanged);
 
             rbThisComputerConnected.IsChecked = true;
         }
@@ -388,6 +399,107 @@ namespace License_Manager.Views
 
             spRevoke.Visibility = Visibility.Collapsed;
             pbFeatureDetails.Visibility = Visibility.Visible;
+        }
+
+        /// <summary>
+        /// The argument is the activation id. The reply of the activation server is returned as
+        /// the permission ticket through e.Result.
+        /// </summary>
+        private void workerGetPermissionTicket_DoWork(object sender, DoWorkEventArgs e)
+        {
+            string aid = (string)e.Argument;
+            // DoWork runs on a worker thread, so the activation code box is read on the UI thread.
+            // With an activation server user name the box is hidden and empty; EMSsite then sends
+            // no auth header.
+            string productKey = Dispatcher.Invoke(() => txtEID.Text);
+
+            workerGetPermissionTicket.ReportProgress(20, "Requesting permission ticket...");
+            var response = new EMSsite().HttpPost(Utils.FormURI("ems/api/v5/activations/aId=" + aid + "/generatePermissionTickets", ""), productKey, "");
+            if (response == null)
+            {
+                throw new LicenseAdminException("No permission ticket was returned.");
+            }
+            workerGetPermissionTicket.ReportProgress(100, "Done.");
+            e.Result = response.ToString();
+        }
+
+        private void workerGetPermissionTicket_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                lblStatus.Content = e.Error.Message;
+                btnBack.IsEnabled = true;
+                return;
+            }
+            _permTicketXML = (string)e.Result;
+            lblSaveInstruction.Content = "Save permission ticket:";
+            // Back collapses dpActivationDetails, so it is shown again with the Save row.
+            dpActivationDetails.Visibility = Visibility.Visible;
+            dpSaveData.Visibility = Visibility.Visible;
+            btnCopy.Visibility = Visibility.Collapsed;
+            lblStatus.Content = "Permission ticket received.";
+        }
+
+        /// <summary>
+        /// The argument is the permission ticket XML. The license service uninstalls the licenses
+        /// it names and returns the revocation ticket XML through e.Result.
+        /// </summary>
+        private void workerRevokeByPermissionTicket_DoWork(object sender, DoWorkEventArgs e)
+        {
+            workerRevokeByPermissionTicket.ReportProgress(20, "Revoking licenses...");
+            try
+            {
+                ApplicationContext appContext = Utils.InitializeContactServer(Properties.Settings.Default.licenseServerAddress);
+                e.Result = appContext.uninstall((string)e.Argument);
+            }
+            catch (LicensingException ex)
+            {
+                throw new LicenseAdminException("Unable to revoke licenses due to error: " + Utils.GetStatusMessage(ex));
+            }
+            finally
+            {
+                LicensingAPI.cleanup();
+            }
+            workerRevokeByPermissionTicket.ReportProgress(100, "Done.");
+        }
+
+        private void workerRevokeByPermissionTicket_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                lblStatus.Content = e.Error.Message;
+                btnBack.IsEnabled = true;
+                return;
+            }
+            _revTicketXML = (string)e.Result;
+            lblSaveInstruction.Content = "Save revocation ticket:";
+            dpActivationDetails.Visibility = Visibility.Visible;
+            dpSaveData.Visibility = Visibility.Visible;
+            btnCopy.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// The argument is the revocation receipt XML. It is escaped because it is placed as text
+        /// inside the XML body sent to the activation server.
+        /// </summary>
+        private void workerUploadRevocationReceipt_DoWork(object sender, DoWorkEventArgs e)
+        {
+            workerUploadRevocationReceipt.ReportProgress(20, "Uploading revocation receipt...");
+            string body = string.Format(SharedUtils.submitRevokeProofsXMLformatString, System.Security.SecurityElement.Escape((string)e.Argument));
+            new EMSsite().HttpPost(Utils.FormURI("ems/api/v5/revocations", ""), "", body);
+            workerUploadRevocationReceipt.ReportProgress(100, "Done.");
+        }
+
+        private void workerUploadRevocationReceipt_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            if (e.Error != null)
+            {
+                lblStatus.Content = e.Error.Message;
+                btnBack.IsEnabled = true;
+                return;
+            }
+            lblStatus.Content = "Revocation receipt uploaded.";
+            Utils.DisplayInfoMessage("The revocation receipt was uploaded.");
         }
 
         #endregion Background Workers

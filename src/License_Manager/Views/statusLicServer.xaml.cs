@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using License_Manager.error;
 using SentinelRMSCore;
 using SentinelRMSInit;
 
@@ -37,7 +36,11 @@ namespace License_Manager.Views
           Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
         }
       }
-      ListCollectionView features2 = new ListCollectionView(features);
+      if (features != null)
+      {
+        ListCollectionView features2 = new ListCollectionView(features);
+        gridFeatures.ItemsSource = features2;
+      }
     }
   }
 }

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using SentinelRMSCore;
 using SentinelRMSInit;
-using License_Manager.error;
 using License_Manager.Properties;
 
 
@@ -49,9 +48,9 @@ namespace License_Manager.Views
     {
       getLicenses(false);
 
-      // The core instance is replaced after the first listing, so the handles and cleanup on this
-      // screen go through the instance returned here.
-      _rmsInstance = Utils.InitializeContactServer(License_Manager.Properties.Settings.Default.licenseServerAddress);
+      // The contact server is set after the first listing, so the seats requested on this screen
+      // go to the configured license server.
+      _rmsInstance.VLSsetContactServer(License_Manager.Properties.Settings.Default.licenseServerAddress);
 
     }
     private void btnRefresh_Click(object sender, RoutedEventArgs e)
@@ -206,6 +205,28 @@ namespace License_Manager.Views
     private void dispatcherTimer_Tick(object sender, EventArgs e)
     {
       keepAlive();
+    }
+
+    /// <summary>
+    /// Renews each held seat so the license server does not reclaim it. A failed renewal is only
+    /// logged.
+    /// </summary>
+    private void keepAlive()
+    {
+      if (_licHandles != null)
+      {
+        foreach (int h in _licHandles)
+        {
+          try
+          {
+            _rmsInstance.LSUpdate(h, "");
+          }
+          catch (SentinelRMSCore.RMSException.RMSLicenseCoreException ex)
+          {
+            Utils.LogMessage(ex.getErrorMessage());
+          }
+        }
+      }
     }
 
     private void chkKeepAlive_Changed(object sender, RoutedEventArgs e)
