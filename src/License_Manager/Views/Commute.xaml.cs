@@ -85,7 +85,10 @@ namespace License_Manager.Views
       getServerLicenses();
       getStandAloneLicenses();
     }
-    private void getServerLicenses()
+    /// <summary>
+    /// The server's features, or null when they cannot be read.
+    /// </summary>
+    private List<licenseInformation> getFeatures()
     {
       List<licenseInformation> features = null;
       try
@@ -102,6 +105,11 @@ namespace License_Manager.Views
           Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
         }
       }
+      return features;
+    }
+    private void getServerLicenses()
+    {
+      List<licenseInformation> features = getFeatures();
 
       // When nothing is returned, the old ItemsSource is left in place rather than cleared.
       if (features != null && features.Count > 0)
@@ -117,20 +125,7 @@ namespace License_Manager.Views
     }
     private void getStandAloneLicenses()
     {
-      List<licenseInformation> features = null;
-      try
-      {
-        features = Utils.getFeatures();
-      }
-      catch (SentinelRMSCore.RMSException.RMSLicenseCoreException rmsEx)
-      {
-        uint errorCode = rmsEx.getErrorCode();
-        if (errorCode != 10)
-        {
-          Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
-        }
-      }
-
+      List<licenseInformation> features = getFeatures();
       if (features != null && features.Count > 0)
       {
         ListCollectionView ff = new ListCollectionView(features);

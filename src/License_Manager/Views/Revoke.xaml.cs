@@ -432,11 +432,7 @@ namespace License_Manager.Views
                 return;
             }
             _permTicketXML = (string)e.Result;
-            lblSaveInstruction.Content = "Save permission ticket:";
-            // Back collapses dpActivationDetails, so it is shown again with the Save row.
-            dpActivationDetails.Visibility = Visibility.Visible;
-            dpSaveData.Visibility = Visibility.Visible;
-            btnCopy.Visibility = Visibility.Collapsed;
+            showSaveRow("Save permission ticket:");
             lblStatus.Content = "Permission ticket received.";
         }
 
@@ -472,7 +468,16 @@ namespace License_Manager.Views
                 return;
             }
             _revTicketXML = (string)e.Result;
-            lblSaveInstruction.Content = "Save revocation ticket:";
+            showSaveRow("Save revocation ticket:");
+        }
+
+        /// <summary>
+        /// Offers Save for a received ticket. Back collapses dpActivationDetails, so it is shown
+        /// again with the Save row.
+        /// </summary>
+        private void showSaveRow(string instruction)
+        {
+            lblSaveInstruction.Content = instruction;
             dpActivationDetails.Visibility = Visibility.Visible;
             dpSaveData.Visibility = Visibility.Visible;
             btnCopy.Visibility = Visibility.Collapsed;
