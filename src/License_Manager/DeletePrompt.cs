@@ -48,8 +48,11 @@ namespace License_Manager
                 Size = new Size(75, 23)
             };
 
-            // Lay out the buttons under the message, right aligned.
+            // Give the label the wrapped size of the message (an AutoSize label stays one line high
+            // under Mono), then lay out the buttons under it, right aligned.
             Size messageSize = lblMessage.GetPreferredSize(new Size(messageWidth, 0));
+            lblMessage.AutoSize = false;
+            lblMessage.Size = messageSize;
             int contentWidth = Math.Max(Math.Max(messageSize.Width, 250), btnOK.Width + btnCancel.Width + 6);
             int buttonTop = margin + messageSize.Height + margin;
             btnCancel.Location = new Point(margin + contentWidth - btnCancel.Width, buttonTop);
