@@ -32,7 +32,6 @@ namespace SentinelRMSCore
     public class RMSDKCore
     {
         private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
-        private int errorHandleFlag;
         private string contactServer = "localhost";
 
         public RMSDKCore()
@@ -41,7 +40,6 @@ namespace SentinelRMSCore
 
         public uint VLSerrorHandle(int flag)
         {
-            errorHandleFlag = flag;
             return Constants.RMS_SUCCESS;
         }
 

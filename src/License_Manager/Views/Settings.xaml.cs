@@ -200,14 +200,7 @@ namespace License_Manager.Views
 
             useEMSChanged?.Invoke(this, EventArgs.Empty);
 
-            if (useEMS)
-            {
-                isActivationServerValid = Utils.isValidActServer(ConfigurationManager.AppSettings["httpsPath"]);
-            }
-            else
-            {
-                isActivationServerValid = false;
-            }
+            isActivationServerValid = useEMS && Utils.isValidActServer(ConfigurationManager.AppSettings["httpsPath"]);
             activationServerChanged?.Invoke(this, EventArgs.Empty);
         }
         #endregion
