@@ -632,8 +632,9 @@ namespace License_Manager
             {
                 this.Show();
                 WindowState = WindowState.Normal;
-                ignoreClickEvents = false;
             }
+            // The flag swallows one click only, so the next click on the icon restores the window.
+            ignoreClickEvents = false;
         }
         private void NotifyIcon_Show(object sender, EventArgs e)
         {

@@ -215,9 +215,8 @@ namespace LicensingShared
             {
                 // now check the pk
                 var ems = new EMSsite();
-                // UriBuilder is a reference type, so setting Path also changes the caller's
-                // emsUri.
-                var url = emsUri;
+                // A copy, so setting Path leaves the caller's emsUri as it was.
+                var url = new UriBuilder(emsUri.Uri);
                 url.Path = "/ems/api/v5/productKeys/" + pk;
                 try
                 {

@@ -113,9 +113,10 @@ namespace License_Manager.Views
                         return;
                     }
                     int i1 = 0;
-                    // Holds only the result of the most recent login. The warning below depends on
-                    // the last license that had a PKID, or stays false when no license had one.
+                    // The warning below is shown when any login failed, or when no license had a
+                    // PKID.
                     var loginReturnVal = Tuple.Create(false, "");
+                    bool anyLoginFailed = false;
                     if (licDetails != null)
                     {
                         foreach (var licStrInfo in licDetails)
@@ -123,6 +124,7 @@ namespace License_Manager.Views
                             if (!string.IsNullOrWhiteSpace(licStrInfo.PKID))
                             {
                                 loginReturnVal = Utils.LoginByPkId(licStrInfo.PKID);
+                                anyLoginFailed |= !loginReturnVal.Item1;
                                 if (loginReturnVal.Item1)
                                 {
                                     Utils.LogMessage("Getting activation details for " + licStrInfo.featureName);
@@ -157,7 +159,7 @@ namespace License_Manager.Views
                                 }
                             }
                         }
-                        if (!loginReturnVal.Item1)
+                        if (!loginReturnVal.Item1 || anyLoginFailed)
                         {
                             Utils.DisplayWarningMessage("One or more of your licenses were activated by a different activation server and will not appear in the list of licenses available for deactivation.");
                         }
@@ -858,9 +860,8 @@ namespace License_Manager.Views
             //Request Activation ID
             if (rbSelectProduct.IsChecked.GetValueOrDefault())
             {
-                // Assumes a row is selected. The offline list only enables Save and Copy after a
-                // selection.
-                data = ((activationDetails)gridProducts.SelectedItem).AID;
+                // With no row selected there is nothing to save.
+                data = (gridProducts.SelectedItem as activationDetails)?.AID ?? "";
                 fileName = string.Format("{0}_{1}_ActivationID.txt", DateTime.Now.ToString("yyyyMMdd"), Environment.MachineName);
                 fileFilter = "Text files|*.txt";
             }
@@ -897,7 +898,8 @@ namespace License_Manager.Views
 
         private void btnCopy_Click(object sender, RoutedEventArgs e)
         {
-            Clipboard.SetText(((activationDetails)gridProducts.SelectedItem).AID);
+            if (gridProducts.SelectedItem is activationDetails selected)
+                Clipboard.SetText(selected.AID);
         }
 
         private void onGridProductsSelectionChanged(object sender, SelectionChangedEventArgs e)

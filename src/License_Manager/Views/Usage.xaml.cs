@@ -177,11 +177,15 @@ namespace License_Manager.Views
 		}
 		private void workerGetUsageData_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
-			// An exception thrown in DoWork, such as a parse failure, arrives here. The status
-			// panel stays visible and Refresh stays disabled.
+			// An exception thrown in DoWork, such as a parse failure, arrives here. The error is
+			// shown and the grid comes back with Refresh enabled, so the log can be read again.
 			if (e.Error != null)
 			{
 				Utils.LogMessage("Completed with error: " + e.Error?.ToString());
+				Utils.DisplayErrorMessage("Error reading usage data: " + e.Error.Message);
+				spStatus.Visibility = Visibility.Collapsed;
+				spUsageGrid.Visibility = Visibility.Visible;
+				btnRefresh.IsEnabled = true;
 				return;
 			}
 			try
@@ -241,7 +245,7 @@ namespace License_Manager.Views
 			spStatus.Visibility = Visibility.Visible;
 			spUsageGrid.Visibility = Visibility.Collapsed;
 			// RunWorkerAsync throws while the worker is busy. The button is disabled above and
-			// re-enabled only after a successful completion.
+			// re-enabled when the worker completes.
 			workerGetUsageData.RunWorkerAsync();
 		}
 		private void cbUsageType_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -270,9 +274,9 @@ namespace License_Manager.Views
 				filteredListByFeatureFilter = _usageList;
 
 			// When either date picker has no selection, the lifted comparison with null is false,
-			// so every entry is filtered out.
+			// so every entry is filtered out. The till date includes the whole of its day.
 			List<usageInformation> filteredCombinedList = filteredListByFeatureFilter.Where(f =>
-				  f.dateOfTransaction >= dateFrom.SelectedDate && f.dateOfTransaction <= dateTill.SelectedDate
+				  f.dateOfTransaction >= dateFrom.SelectedDate && f.dateOfTransaction < dateTill.SelectedDate?.Date.AddDays(1)
 			).ToList();
 
 			// Columns are rebuilt for each view because every view type binds to different
@@ -325,7 +329,7 @@ namespace License_Manager.Views
 							totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),
 							totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
 							minDuration = g.Min(p => p.usageTimeMinutes),
-							avgDuration = g.Average(p => p.usageTimeMinutes) * 2,
+							avgDuration = g.Average(p => p.usageTimeMinutes),
 							maxDuration = g.Max(p => p.usageTimeMinutes)
 						});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new System.Windows.Data.Binding("key.featureName"), MinWidth = 100 });
@@ -349,7 +353,7 @@ namespace License_Manager.Views
 							totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),
 							totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
 							minDuration = g.Min(p => p.usageTimeMinutes),
-							avgDuration = g.Average(p => p.usageTimeMinutes)*2,
+							avgDuration = g.Average(p => p.usageTimeMinutes),
 							maxDuration = g.Max(p => p.usageTimeMinutes)
 						});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new System.Windows.Data.Binding("key.featureName"), MinWidth = 100 });
@@ -378,7 +382,7 @@ namespace License_Manager.Views
 					totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),
 					totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
 					minDuration = g.Min(p => p.usageTimeMinutes),
-					avgDuration = g.Average(p => p.usageTimeMinutes) * 2,
+					avgDuration = g.Average(p => p.usageTimeMinutes),
 					maxDuration = g.Max(p => p.usageTimeMinutes)
 				});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new System.Windows.Data.Binding("key.featureName"), MinWidth = 100 });
@@ -406,7 +410,7 @@ namespace License_Manager.Views
 							totalTokensIssued = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued),
 							totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),
 							totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
-							avgDuration = g.Average(p => p.usageTimeMinutes) * 2
+							avgDuration = g.Average(p => p.usageTimeMinutes)
 						});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "User", Binding = new System.Windows.Data.Binding("key.userName"), MaxWidth = 100 });
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Total minutes", Binding = new System.Windows.Data.Binding("totalUsageTime"), MaxWidth = 100 });
@@ -432,7 +436,7 @@ namespace License_Manager.Views
 							totalTokensIssued = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued),
 							totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),
 							totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
-							avgDuration = g.Average(p => p.usageTimeMinutes) * 2
+							avgDuration = g.Average(p => p.usageTimeMinutes)
 						});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new System.Windows.Data.Binding("key.featureName"), MinWidth = 100 });
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Total minutes", Binding = new System.Windows.Data.Binding("totalUsageTime"), MaxWidth = 100 });
@@ -455,7 +459,7 @@ namespace License_Manager.Views
 							totalUsageTime = g.Sum(p => p.usageTimeMinutes),
 							totalTokensIssued = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued),
 							totalTokensDenied = g.Count(p => p.usageTransaction == usageTransactionType.licenseDenied),							totalCallsToLicensePortal = g.Count(p => p.usageTransaction == usageTransactionType.licenseIssued || p.usageTransaction == usageTransactionType.licenseDenied),
-							avgDuration = g.Average(p => p.usageTimeMinutes) * 2
+							avgDuration = g.Average(p => p.usageTimeMinutes)
 						});
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "Feature", Binding = new System.Windows.Data.Binding("key.featureName"), MinWidth = 100 });
 					gridUsage.Columns.Add(new DataGridTextColumn { Header = "User", Binding = new System.Windows.Data.Binding("key.userName"), MaxWidth = 100 });
