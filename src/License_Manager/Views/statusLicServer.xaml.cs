@@ -36,6 +36,14 @@ namespace License_Manager.Views
           Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
         }
       }
+      // Utils.getFeatures reports through the licensing API, whose 210010 is the code 10 above.
+      catch (com.sntl.licensing.LicensingException lex)
+      {
+        if (lex.getStatusCode() != 210010)
+        {
+          Utils.DisplayErrorMessage(Utils.GetStatusMessage(lex));
+        }
+      }
       if (features != null)
       {
         ListCollectionView features2 = new ListCollectionView(features);

@@ -91,9 +91,9 @@ namespace License_Manager.Views
             }
 
             // if we haven't checked for license updates yet in this session...
-            if (checkedForLicenseUpdates == false)
+            if (checkedForLicenseUpdates == false && features != null)
             {
-                // The flag below is set no matter how this call turns out, so the check is not
+                // The flag below is set once a listing has been read, so the check is not
                 // repeated in this session.
                 Utils.SetLicenseUpdateStatusesAsync(features);
 

@@ -15,8 +15,8 @@ namespace License_Manager.Views
   {
     private RMSDKCore _rmsInstance = new RMSDKCore();
     /// <summary>
-    /// This holds the handles of the seats granted by the last Use, and they are released on
-    /// Release or unload. It stays null until a Use finishes without error.
+    /// This holds the handles of the seats granted by every Use since the last Release, and they
+    /// are released on Release or unload. It stays null until a Use finishes without error.
     /// </summary>
     private List<int> _licHandles;
 
@@ -27,6 +27,7 @@ namespace License_Manager.Views
 
 
     private DispatcherTimer _timer = new DispatcherTimer();
+    private bool _keepAliveOnLoad;
 
     public statusStandalone()
     {
@@ -46,6 +47,7 @@ namespace License_Manager.Views
 
     private void UserControl_Loaded(object sender, RoutedEventArgs e)
     {
+      if (_keepAliveOnLoad) { _timer.Start(); }
       getLicenses(false);
 
       // The contact server is set after the first listing, so the seats requested on this screen
@@ -107,6 +109,11 @@ namespace License_Manager.Views
           li.errorRequesting = true;
           li.errorRequestInfo = ex.getErrorMessage().Replace("UNKNOWN", li.featureName + " " + li.featureVersion);
         }
+        catch (Exception ex)
+        {
+          li.errorRequesting = true;
+          li.errorRequestInfo = ex.Message;
+        }
         itemCount++;
       }
       e.Result = licHandles;
@@ -117,9 +124,14 @@ namespace License_Manager.Views
     {
       if (e.Error == null)
       {
-        // Handles from an earlier Use are overwritten here, not merged.
-        _licHandles = (List<int>)e.Result;
+        // Handles from an earlier Use are kept with the new ones, so Release frees them all.
+        if (_licHandles == null) { _licHandles = new List<int>(); }
+        _licHandles.AddRange((List<int>)e.Result);
         getLicenses(true);
+      }
+      else
+      {
+        Utils.DisplayErrorMessage("Unable to request licenses: " + e.Error.Message);
       }
       btnUse.IsEnabled = true;
       btnRelease.IsEnabled = true;
@@ -143,6 +155,14 @@ namespace License_Manager.Views
           Utils.DisplayErrorMessage(rmsEx.getErrorMessage());
         }
       }
+      // Utils.getFeatures reports through the licensing API, whose 210010 is the code 10 above.
+      catch (com.sntl.licensing.LicensingException lex)
+      {
+        if (lex.getStatusCode() != 210010)
+        {
+          Utils.DisplayErrorMessage(Utils.GetStatusMessage(lex));
+        }
+      }
       // After a Use, the request errors from the old items are copied onto the freshly loaded
       // items so they stay visible.
       if (maintainRequestErrors && gridLicenses.ItemsSource != null)
@@ -151,9 +171,9 @@ namespace License_Manager.Views
         {
           if (feature.errorRequesting == true)
           {
-            // This assumes the feature still appears in the new listing; if features is null or
-            // the match is missing, this throws.
-            licenseInformation l = features.Find(i => i.featureName == feature.featureName && i.featureVersion == feature.featureVersion);
+            // A feature missing from the new listing, or a failed listing, has nothing to copy to.
+            licenseInformation l = features?.Find(i => i.featureName == feature.featureName && i.featureVersion == feature.featureVersion);
+            if (l == null) { continue; }
             l.errorRequesting = feature.errorRequesting;
             l.errorRequestInfo = feature.errorRequestInfo;
           }
@@ -169,15 +189,20 @@ namespace License_Manager.Views
 
     private void UserControl_Unloaded(object sender, RoutedEventArgs e)
     {
-      // Held seats are released one at a time, with one license per handle, before cleanup.
+      // Held seats are released one at a time, with one license per handle, before cleanup, and
+      // are then forgotten so that a later Release does not release them again.
       if (_licHandles != null)
       {
         foreach (int h in _licHandles)
         {
           _rmsInstance.LSRelease(h, 1, "");
         }
+        _licHandles = null;
       }
       _rmsInstance.VLScleanup();
+      // The keep-alive timer stops with the screen and starts again when it is loaded.
+      _keepAliveOnLoad = _timer.IsEnabled;
+      _timer.Stop();
     }
 
 
