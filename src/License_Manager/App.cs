@@ -109,7 +109,8 @@ namespace License_Manager
         private void AcceptCallback(IAsyncResult result)
         {
             Socket socket = result.AsyncState as Socket;
-            socket.EndAccept(result);
+            // The accepted connection carries no data, so it is closed at once.
+            socket.EndAccept(result).Close();
 
             // The accept callback runs on a thread-pool thread, so window changes have to be
             // marshalled to the UI dispatcher.

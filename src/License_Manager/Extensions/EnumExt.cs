@@ -56,7 +56,7 @@ namespace License_Manager.Extensions
         /// </summary>
         public override object ProvideValue(IServiceProvider serviceProvider)
         {
-            var enumValues = Enum.GetValues(this.EnumType);
+            var enumValues = Enum.GetValues(Nullable.GetUnderlyingType(this.EnumType) ?? this.EnumType);
 
             return (from object enumValue in enumValues
                     select new EnumerationMember
@@ -72,8 +72,9 @@ namespace License_Manager.Extensions
         public string GetDescription(object enumValue)
         {
             // GetField returns null for a value with no named member, such as a combined flag
-            // value, and this line then throws.
-            var descriptionAttribute = this.EnumType.GetField(enumValue.ToString())
+            // value, and this line then throws. The value's own type is the enum, also when
+            // EnumType is nullable.
+            var descriptionAttribute = enumValue.GetType().GetField(enumValue.ToString())
                 .GetCustomAttributes(typeof(DescriptionAttribute), false).FirstOrDefault()
                 as DescriptionAttribute;
             return descriptionAttribute != null
