@@ -77,7 +77,6 @@ namespace License_Manager
                 // Every assignment, true or false, shows the network status button and hides the
                 // stand-alone one.
                 SetValue(validLicServerProperty, value);
-                String licenseServerAddress = Properties.Settings.Default.licenseServerAddress;
                 btnStatusNetwork.Visibility = Visibility.Visible;
                 btnStatusStandAlone.Visibility = Visibility.Collapsed;
             }
@@ -172,7 +171,6 @@ namespace License_Manager
                 // status view.
                 if (value == eViews.status.ToString())
                 {
-                    String licenseServerAddress = Properties.Settings.Default.licenseServerAddress;
                     value = eViews.statusNetwork.ToString();
                 }
                 SetValue(currentViewProperty, value);
@@ -405,7 +403,7 @@ namespace License_Manager
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // get select locking code
-            Utils.setLockingCode((Utils.lockSelectors)(int)Properties.Settings.Default.lockSelector2, forceChange: true);
+            Utils.setLockingCode((Utils.lockSelectors)Properties.Settings.Default.lockSelector2, forceChange: true);
             try
             {
                 // set logo
@@ -541,7 +539,7 @@ namespace License_Manager
 
         private void Settings_lockSelectorChanged(object sender, EventArgs e)
         {
-            Utils.setLockingCode((Utils.lockSelectors)(int)Properties.Settings.Default.lockSelector2);
+            Utils.setLockingCode((Utils.lockSelectors)Properties.Settings.Default.lockSelector2);
         }
 
         private void Settings_useEMSChanged(object sender, EventArgs e)

@@ -38,7 +38,7 @@ namespace LicensingShared
             foreach (XElement node in nodes)
             {
                 // Key elements that are missing or blank are skipped.
-                var key = (string)node.Element("key")?.Value;
+                var key = node.Element("key")?.Value;
                 if (!string.IsNullOrWhiteSpace(key))
                 {
                     license += key;

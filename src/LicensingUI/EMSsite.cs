@@ -36,8 +36,7 @@ namespace LicensingUI
 
         public XmlDocument HttpPost(UriBuilder Url, string SessionId)
         {
-                UriBuilder uri = Url;
-                HttpWebRequest request = WebRequest.Create(uri.ToString()) as HttpWebRequest;
+                HttpWebRequest request = WebRequest.Create(Url.ToString()) as HttpWebRequest;
 
                 request.Method = "POST";
                     request.ContentType = "application/x-www-form-urlencoded";
@@ -85,8 +84,7 @@ namespace LicensingUI
 
         public XmlDocument HttpGet(UriBuilder Url, string SessionId)
         {
-            UriBuilder uri = Url;
-            HttpWebRequest request = WebRequest.Create(uri.ToString()) as HttpWebRequest;
+            HttpWebRequest request = WebRequest.Create(Url.ToString()) as HttpWebRequest;
 
             request.Method = "GET";
             request.ContentType = "text/xml";
@@ -180,8 +178,7 @@ namespace LicensingUI
             try
             {
                 myHttpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-                Encoding enc = Encoding.UTF8;
-                streamReader = new StreamReader(myHttpWebResponse.GetResponseStream(), enc);
+                streamReader = new StreamReader(myHttpWebResponse.GetResponseStream(), Encoding.UTF8);
                 strResults = streamReader.ReadToEnd();
 
                 // entID is returned in Location header field.  If there is an error, no location is given

@@ -22,7 +22,7 @@ namespace License_Manager.Extensions
 
         public EnumExt(Type enumType)
         {
-            if (enumType == (Type)null)
+            if (enumType == null)
             {
                 throw new ArgumentNullException(nameof(enumType));
             }

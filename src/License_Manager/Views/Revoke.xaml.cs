@@ -238,12 +238,11 @@ namespace License_Manager.Views
                     {
                         ListCollectionView collectionView = new ListCollectionView((List<activationDetails>)e.Result);
                         collectionView.Filter = new Predicate<object>(filterRevocatedActivations);
-                        ListCollectionView collectionView1 = collectionView;
-                        // This assignment replaces the filter set two lines above. A row shows
+                        // This assignment replaces the filter set on the line above. A row shows
                         // only if it is Activated and one of its license strings contains the
                         // marker text.
-                        collectionView1.Filter = item => filterRevocatedActivations(item) && filterNonGSActivations(item);
-                        this.gridProducts.ItemsSource = collectionView1;
+                        collectionView.Filter = item => filterRevocatedActivations(item) && filterNonGSActivations(item);
+                        this.gridProducts.ItemsSource = collectionView;
                         // Clearing the selection keeps Next disabled until the user picks a row.
                         gridProducts.SelectedItem = null;
                         if (rbThisComputerConnected.IsChecked.GetValueOrDefault())
@@ -904,7 +903,7 @@ namespace License_Manager.Views
 
         private void onGridProductsSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            btnNext.IsEnabled = gridProducts.SelectedItem != null ? true : false;
+            btnNext.IsEnabled = gridProducts.SelectedItem != null;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -155,11 +155,11 @@ namespace License_Manager.Views
 						usageTransaction = (usageTransactionType)Enum.Parse(typeof(usageTransactionType), usageTable[5]),
 						keysInUse = Convert.ToInt32(usageTable[6]),
 						usageTime = Convert.ToInt32(usageTable[7]),
-						userName = (usageTable[8]),
-						hostName = (usageTable[9]),
-						lmLibVersion = (usageTable[10]),
+						userName = usageTable[8],
+						hostName = usageTable[9],
+						lmLibVersion = usageTable[10],
 						numberOfLicenses = Convert.ToInt16(usageTable[11]),
-						logComments = (usageTable[12])
+						logComments = usageTable[12]
 					};
 					usageList.Add(usage);
 				}

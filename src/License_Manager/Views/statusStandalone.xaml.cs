@@ -78,7 +78,6 @@ namespace License_Manager.Views
       int pLicenseHandle = 0;
       List<int> licHandles = new List<int>();
       Object pWarningStatus = null;
-      int itemCount = 1;
       RMSDKInit rmsInitLib = new RMSDKInit();
       foreach (licenseInformation li in licInfo)
       {
@@ -114,7 +113,6 @@ namespace License_Manager.Views
           li.errorRequesting = true;
           li.errorRequestInfo = ex.Message;
         }
-        itemCount++;
       }
       e.Result = licHandles;
     }
