@@ -8,7 +8,7 @@ using Xunit;
 
 namespace License_Manager.Tests
 {
-    /// <summary>The license server jobs through Utils, against the SDK stand-in.</summary>
+    /// <summary>The license server through Utils, against the SDK stand-in.</summary>
     public class LicenseServerTests
     {
         const string unreachable = "license-server.invalid";

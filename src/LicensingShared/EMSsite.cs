@@ -105,8 +105,8 @@ namespace LicensingShared
             if (!string.IsNullOrEmpty(pkid))
             {
                 // add Basic auth
-                var authenticationBytes = Convert.ToBase64String(Encoding.ASCII.GetBytes(string.Format("pkId:{0}", pkid)));
-                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", authenticationBytes);
+                var credentials = Convert.ToBase64String(Encoding.ASCII.GetBytes(string.Format("pkId:{0}", pkid)));
+                httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", credentials);
             }
 
         }

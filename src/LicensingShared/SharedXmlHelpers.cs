@@ -10,11 +10,11 @@ namespace LicensingShared
             var commonLicenseAttributes = xmlDoc.Descendants("commonLicenseAttribute");
             if (commonLicenseAttributes == null) return null;
             // CLIENT_1 and PRIMARY_1 are both accepted; the first one in document order wins.
-            var clas = commonLicenseAttributes.Where(cla => (string)cla.Element("name") == "CLIENT_1_CRITERIA" || (string)cla.Element("name") == "PRIMARY_1_CRITERIA");
-            if (clas == null) return null;
-            var cla1 = clas.FirstOrDefault();
+            var criteriaAttributes = commonLicenseAttributes.Where(cla => (string)cla.Element("name") == "CLIENT_1_CRITERIA" || (string)cla.Element("name") == "PRIMARY_1_CRITERIA");
+            if (criteriaAttributes == null) return null;
+            var criteria = criteriaAttributes.FirstOrDefault();
             // Null when neither attribute or its value element is present.
-            return cla1?.Element("value")?.Value;
+            return criteria?.Element("value")?.Value;
         }
 
         public static string GetAttributeForFeature(XDocument xmlDoc, string feature, string attribute)
@@ -22,10 +22,10 @@ namespace LicensingShared
             if (string.IsNullOrWhiteSpace(feature) || string.IsNullOrWhiteSpace(attribute))
                 return "";
             // Only features with version "A" are matched.
-            var NameVers = xmlDoc.Descendants("nameVersion")?.Where(nv => (string)nv.Element("name") == feature && (string)nv.Element("version") == SharedUtils.featureVersion);
+            var nameVersions = xmlDoc.Descendants("nameVersion")?.Where(nv => (string)nv.Element("name") == feature && (string)nv.Element("version") == SharedUtils.featureVersion);
             // Walks up to the enclosing itemProductFeature and searches all its attributes; when
             // several features match, the first attribute in document order is used.
-            var items = NameVers.Ancestors("itemProductFeature")?.Descendants("attribute")?.Where(a => (string)a.Element("name") == attribute);
+            var items = nameVersions.Ancestors("itemProductFeature")?.Descendants("attribute")?.Where(a => (string)a.Element("name") == attribute);
             var attVal = items?.FirstOrDefault()?.Element("value");
             // Empty string for blank arguments, but null when nothing is found.
             return attVal?.Value;

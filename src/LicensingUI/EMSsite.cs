@@ -125,11 +125,11 @@ namespace LicensingUI
         /// </summary>
         public HttpPutResults HttpPut(string _sEMSURL, string _sessionId, string _sPutData)
         {
-            Uri uriBuilder = null;
+            Uri uri = null;
 
             try
             {
-                uriBuilder = new Uri(_sEMSURL);
+                uri = new Uri(_sEMSURL);
             }
             catch (System.Exception myException)
             {
@@ -137,7 +137,7 @@ namespace LicensingUI
                 return new HttpPutResults(false, myException.Message, -1);
             }
 
-            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uriBuilder);
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
 
             httpWebRequest.Accept = "application/vnd.ems.v12";
             httpWebRequest.Headers.Add("Cookie", string.Format("JSESSIONID={0}", _sessionId));
@@ -146,8 +146,8 @@ namespace LicensingUI
             httpWebRequest.ContentLength = 0;
 
             // The body is UTF-8 encoded, so ContentLength counts bytes, not characters.
-            byte[] postdataasBytes = Encoding.UTF8.GetBytes(_sPutData);
-            httpWebRequest.ContentLength = postdataasBytes.Length;
+            byte[] postDataBytes = Encoding.UTF8.GetBytes(_sPutData);
+            httpWebRequest.ContentLength = postDataBytes.Length;
 
             Stream myStream = null;
 
@@ -156,7 +156,7 @@ namespace LicensingUI
                 // The request is sent when this stream is written and closed, and the response is
                 // read only afterwards.
                 myStream = httpWebRequest.GetRequestStream();
-                myStream.Write(postdataasBytes, 0, postdataasBytes.Length);
+                myStream.Write(postDataBytes, 0, postDataBytes.Length);
             }
                 catch (WebException ex)
                 {

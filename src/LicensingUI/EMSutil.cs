@@ -17,10 +17,10 @@ namespace LicensingUI
                 return "Error: xml doc is null";
             }
 
-            XmlNode _node = xmlDoc.SelectSingleNode(nodePath);
-            if (_node != null)
+            XmlNode node = xmlDoc.SelectSingleNode(nodePath);
+            if (node != null)
             {
-                return _node.InnerText;
+                return node.InnerText;
             }
             else
             {
@@ -36,12 +36,12 @@ namespace LicensingUI
                 return "Error: xml doc is null";
             }
 
-            XmlNode _node = xmlDoc.SelectSingleNode(nodePath);
+            XmlNode node = xmlDoc.SelectSingleNode(nodePath);
             // The attribute is looked up by name, and a missing attribute is treated like a
             // missing node.
-            if (_node != null && _node.Attributes[attribName] != null)
+            if (node != null && node.Attributes[attribName] != null)
             {
-                return _node.Attributes[attribName].Value;
+                return node.Attributes[attribName].Value;
             }
             else
             {

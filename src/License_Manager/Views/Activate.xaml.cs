@@ -205,19 +205,18 @@ namespace License_Manager.Views
             workerActivate.ReportProgress(10, "Connecting with activation server...");
             try
             {
-                // The value named lockingCode here is the trimmed product key, not a machine
-                // locking code; it is the key used for login, the product key lookup and the
+                // The trimmed product key is used for login, the product key lookup and the
                 // activation request.
-                string lockingCode = param.activationCode.Trim();
-                var logInRes = Utils.LoginByPkId(lockingCode);
+                string productKey = param.activationCode.Trim();
+                var logInRes = Utils.LoginByPkId(productKey);
                 // Item2 carries the failure text shown to the user.
                 if (!logInRes.Item1) throw new LicenseAdminException(logInRes.Item2);
                 var emsSite = new EMSsite();
 
                 //get total license count and info for validating locking code
                 workerActivate.ReportProgress(20, "Getting product details...");
-                var uri = Utils.FormURI(string.Format("ems/api/v5/productKeys/{0}", lockingCode), "");
-                var pkRes = emsSite.HttpGet(uri, lockingCode);
+                var uri = Utils.FormURI(string.Format("ems/api/v5/productKeys/{0}", productKey), "");
+                var pkRes = emsSite.HttpGet(uri, productKey);
                 if (pkRes == null)
                 {
                     throw new LicenseAdminException("Failed to retrieve product from activation server");
@@ -361,10 +360,10 @@ namespace License_Manager.Views
                 
                 //do activation
                 workerActivate.ReportProgress(50, "Starting activation...");
-                string bulkActXML = string.Format(SharedUtils.activationXMLformatString, lockingCode, ((uint)param.lockSelector).ToString("X"), param.lockingCode,
+                string bulkActXML = string.Format(SharedUtils.activationXMLformatString, productKey, ((uint)param.lockSelector).ToString("X"), param.lockingCode,
                     System.Net.Dns.GetHostName());
                 uri = Utils.FormURI("ems/api/v5/activations/bulkActivate", "");
-                var bulkActRes = emsSite.HttpPost(uri, lockingCode, bulkActXML);
+                var bulkActRes = emsSite.HttpPost(uri, productKey, bulkActXML);
                 if (bulkActRes == null)
                 {
                     throw new LicenseAdminException("Activation failed.");
@@ -372,7 +371,7 @@ namespace License_Manager.Views
 
                 //retrieve activation
                 workerActivate.ReportProgress(70, "Adding license...");
-                licenseString = SharedXmlHelpers.GetAllLicenseKeys(bulkActRes, lockingCode);
+                licenseString = SharedXmlHelpers.GetAllLicenseKeys(bulkActRes, productKey);
                 licenseString = SharedUtils.GetLicenseKeyFeatureFirst(licenseString, addDiffFeatureStr);
                 if (string.IsNullOrWhiteSpace(licenseString))
                 {

@@ -122,11 +122,11 @@ namespace License_Manager.Views
       // When nothing is returned, the old ItemsSource is left in place rather than cleared.
       if (features != null && features.Count > 0)
       {
-        System.Windows.Data.ListCollectionView features2 = new System.Windows.Data.ListCollectionView(features);
+        System.Windows.Data.ListCollectionView serverView = new System.Windows.Data.ListCollectionView(features);
         // Only licenses flagged as commuter licenses can be checked out, so the view hides the
         // others.
-        features2.Filter = filterCommuterLicense;
-        gridServerLicenses.ItemsSource = features2;
+        serverView.Filter = filterCommuterLicense;
+        gridServerLicenses.ItemsSource = serverView;
         gridServerLicenses.UnselectAll();
       }
 
@@ -136,9 +136,9 @@ namespace License_Manager.Views
       List<licenseInformation> features = getFeatures();
       if (features != null && features.Count > 0)
       {
-        ListCollectionView ff = new ListCollectionView(features);
-        ff.Filter = filterCommutedLicense;
-        gridCommutedLicenses.ItemsSource = ff;
+        ListCollectionView commutedView = new ListCollectionView(features);
+        commutedView.Filter = filterCommutedLicense;
+        gridCommutedLicenses.ItemsSource = commutedView;
         gridCommutedLicenses.UnselectAll();
       }
     }

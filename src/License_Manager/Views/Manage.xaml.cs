@@ -32,7 +32,7 @@ namespace License_Manager.Views
             manageControl = this;
         }
 
-        private static Utils.lockSelectors netsuiteLockingCode = Utils.lockSelectors.LOCK_ETHERNET | Utils.lockSelectors.LOCK_UUID;
+        private static Utils.lockSelectors machineLockSelectors = Utils.lockSelectors.LOCK_ETHERNET | Utils.lockSelectors.LOCK_UUID;
 
         /// <summary>Called by other classes to tell the the Manage view to refresh the license status</summary>
         public static void UpdateLicenseStatus()
@@ -48,7 +48,7 @@ namespace License_Manager.Views
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             getLicenses();
-            Utils.LogLockingCodes((uint)netsuiteLockingCode, "Logging machine locking codes..");
+            Utils.LogLockingCodes((uint)machineLockSelectors, "Logging machine locking codes..");
             // This runs after getLicenses; if that load failed, ItemsSource is still null and this
             // loop throws.
             foreach (licenseInformation license in gridLicenses.ItemsSource)
@@ -69,7 +69,7 @@ namespace License_Manager.Views
         /// </summary>
         private void btnAdd_Click(object sender, RoutedEventArgs e)
         {
-            Utils.LogLockingCodes((uint)netsuiteLockingCode, "Logging machine locking codes before adding license string..");
+            Utils.LogLockingCodes((uint)machineLockSelectors, "Logging machine locking codes before adding license string..");
             AddLicenseStrings licStringForm = new AddLicenseStrings();
             licStringForm.ShowDialog();
             string licenseString = licStringForm.licStrings;
@@ -215,13 +215,13 @@ namespace License_Manager.Views
                 {
                     // If an active-client check returns false, the method returns straight away;
                     // licenses already deleted stay deleted, and the grid is not reloaded.
-                    foreach (licenseInformation piece in gridLicenses.SelectedItems)
+                    foreach (licenseInformation license in gridLicenses.SelectedItems)
                     {
                         // The deletes change the server but not the ItemsSource list, so
                         // SelectedItems can be iterated safely.
-                        if (!Utils.CheckForActiveClientsAndRestartService(piece,
+                        if (!Utils.CheckForActiveClientsAndRestartService(license,
                     "Active users will not be able to acquire a license seat the next time they open the program unless you activate a replacement license.")) return;
-                        Utils.DeleteLicenseHelper(piece, true);
+                        Utils.DeleteLicenseHelper(license, true);
                     }
                 }
                 catch (LicensingException lex)
@@ -304,12 +304,12 @@ namespace License_Manager.Views
                             return;
                         case LicensingShared.SharedUtils.ActivationState.Renew_Available:
                             //manually update from my account server for renewal licenses
-                            LicensingShared.EMSsite EMSsite = new LicensingShared.EMSsite();
+                            LicensingShared.EMSsite emsSite = new LicensingShared.EMSsite();
                             // The renewal call uses the AID of the parent license, which is why an
                             // aggregate component was mapped to its parent above.
                             UriBuilder uri = Utils.FormURI("ems/api/v5/activations/aId=" + license.aid + "/renew", "");
 
-                            System.Xml.Linq.XDocument xMyAccountReply = EMSsite.HttpPost(uri, license.productKey, "");
+                            System.Xml.Linq.XDocument xMyAccountReply = emsSite.HttpPost(uri, license.productKey, "");
                             licenseString = LicensingShared.SharedXmlHelpers.GetAllLicenseKeys(xMyAccountReply, license.productKey);
                             break;
                     }
@@ -455,9 +455,9 @@ namespace License_Manager.Views
             }
             catch (LicensingException lex)
             {
-                int ex = lex.getStatusCode();
+                int statusCode = lex.getStatusCode();
                 // do not display statuscodes 210003, 210004, and 210010 to the user because the LS is actively trying to connect
-                if (ex != 210003 && ex != 210004 && ex != 210010)
+                if (statusCode != 210003 && statusCode != 210004 && statusCode != 210010)
                 {
                     Utils.DisplayErrorMessage(Utils.GetStatusMessage(lex));
                 }

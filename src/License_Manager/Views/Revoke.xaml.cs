@@ -112,7 +112,7 @@ namespace License_Manager.Views
                         // handler shows no rows.
                         return;
                     }
-                    int i1 = 0;
+                    int requestCount = 0;
                     // The warning below is shown when any login failed, or when no license had a
                     // PKID.
                     var loginReturnVal = Tuple.Create(false, "");
@@ -128,19 +128,19 @@ namespace License_Manager.Views
                                 if (loginReturnVal.Item1)
                                 {
                                     Utils.LogMessage("Getting activation details for " + licStrInfo.featureName);
-                                    LicensingShared.EMSsite EMSCall = new LicensingShared.EMSsite();
-                                    // ++i1 runs before the integer math, so the last license
+                                    LicensingShared.EMSsite emsSite = new LicensingShared.EMSsite();
+                                    // ++requestCount runs before the integer math, so the last license
                                     // reports exactly 100. With 3 licenses the bar shows 53, 76,
                                     // 100.
-                                    workerGetActDetails.ReportProgress(30 + (70 * ++i1 / licDetails.Count), "Getting activation details...");
+                                    workerGetActDetails.ReportProgress(30 + (70 * ++requestCount / licDetails.Count), "Getting activation details...");
                                     try
                                     {
                                         // We need to look up the PKID from the AID to use for revocation
-                                        var response = EMSCall.HttpGet(Utils.FormURI("ems/api/v5/activations/aId=" + licStrInfo.AID, ""), licStrInfo.PKID);
+                                        var response = emsSite.HttpGet(Utils.FormURI("ems/api/v5/activations/aId=" + licStrInfo.AID, ""), licStrInfo.PKID);
                                         // process the response to get the useful info
                                         var state = response.Descendants("state").FirstOrDefault()?.Value;
                                         var actDate = response.Descendants("activationDate").FirstOrDefault()?.Value;
-                                        activationDetails aid = new activationDetails
+                                        activationDetails activation = new activationDetails
                                         {
                                             AID = licStrInfo.AID,
                                             PKID = response.Descendants("pkId").FirstOrDefault()?.Value,
@@ -150,7 +150,7 @@ namespace License_Manager.Views
                                             state = SharedUtils.StringToActivationState(state),
                                             licDetails = licDetails.Where(elem => elem.AID == licStrInfo.AID).ToList(),
                                         };
-                                        actDetails.Add(aid);
+                                        actDetails.Add(activation);
                                     }
                                     catch
                                     {
@@ -173,7 +173,7 @@ namespace License_Manager.Views
                         actDetails = actDetails.Where(elem => elem.state == SharedUtils.ActivationState.Activated).ToList();
                         // Several features of one activation give the same AID several times. Only
                         // the first row per AID is kept, so each activation appears once.
-                        actDetails = actDetails.GroupBy(elem => elem.AID).Select(aid => aid.First()).ToList();
+                        actDetails = actDetails.GroupBy(elem => elem.AID).Select(group => group.First()).ToList();
                     }
                 }
                 catch (Exception ex)
@@ -193,14 +193,14 @@ namespace License_Manager.Views
                     // bar stays at 55.
                     workerGetActDetails.ReportProgress(55 + (45 / aIds.Count * i), string.Format("Getting activation details ({0}/{1})...", i, aIds.Count));
 
-                    var aid = new activationDetails()
+                    var activation = new activationDetails()
                     {
                         AID = grp.Key,
                         productName = grp.Key,
                         state = SharedUtils.ActivationState.Activated,
                         licDetails = licDetails.Where(elem => elem.AID == grp.Key).ToList()
                     };
-                    actDetails.Add(aid);
+                    actDetails.Add(activation);
                     i++;
                 }
             }
@@ -341,10 +341,10 @@ namespace License_Manager.Views
                 }
 
                 // 4. Contact EMS and mark AID for revocation
-                EMSsite EMSCall = new EMSsite();
+                EMSsite emsSite = new EMSsite();
                 // The server is marked before any local uninstall. If an uninstall later fails,
                 // the state stays Revoke_Confirmation_Pending.
-                EMSCall.HttpPost(Utils.FormURI("ems/api/v5/activations/aId=" + activation.AID + "/markRevoke", ""), activation.PKID, "");
+                emsSite.HttpPost(Utils.FormURI("ems/api/v5/activations/aId=" + activation.AID + "/markRevoke", ""), activation.PKID, "");
                 activation.state = SharedUtils.ActivationState.Revoke_Confirmation_Pending;
 
                 // 5. Remove License(s)

@@ -59,8 +59,8 @@ namespace License_Manager.Views
 			e.Result = usageList;
 
 			string usageFile = License_Manager.Properties.Settings.Default.usageLogFile;
-			// This is a fixed file name, so each run overwrites the previous copy; line 101 passes
-			// overwrite = true for that reason.
+			// This is a fixed file name, so each run overwrites the previous copy; File.Copy below
+			// passes overwrite = true for that reason.
 			string tempFile = Path.Combine(Path.GetTempPath(), "lservrsta");
 
 
@@ -81,7 +81,7 @@ namespace License_Manager.Views
 
 			SentinelRMSCore.Structs.VLSerrorLine[] errors = new SentinelRMSCore.Structs.VLSerrorLine[0];
 			workerGetUsageData.ReportProgress(10, "Preparing file...");
-			string usageLogFile = Path.Combine(Utils.GetLogDirectory(), "usageInfo.csv");
+			string usageCsvFile = Path.Combine(Utils.GetLogDirectory(), "usageInfo.csv");
 			try
 			{
 				LMcore.VLSusageAuthenticate(tempFile, ref errors);
@@ -103,10 +103,10 @@ namespace License_Manager.Views
 				// The output path is wrapped in quotes because it is passed inside a
 				// command-option string, and a log directory containing spaces would otherwise
 				// split the argument.
-				string outFile = "\"" + usageLogFile + "\"";
+				string outFile = "\"" + usageCsvFile + "\"";
 				string cmdChoice = $"-c {outFile}";
 				string errorFile = Path.Combine(Utils.GetLogDirectory(), "usageInfoSummary.txt");
-				// Decryption writes the CSV to usageLogFile, which is read back on the next line;
+				// Decryption writes the CSV to usageCsvFile, which is read back below;
 				// the summary of errors goes to a separate text file in the log directory.
 				LMcore.VLSusageFileDecrypt(tempFile, cmdChoice, errorFile);
 			}
@@ -125,15 +125,15 @@ namespace License_Manager.Views
 			// The whole CSV is loaded at once; every non-empty line must have at least 13
 			// comma-separated fields, or the indexing below throws and the worker completes with
 			// e.Error set.
-			string[] test = File.ReadAllLines(usageLogFile);
+			string[] lines = File.ReadAllLines(usageCsvFile);
 
 			int i = 0;
-			foreach (string line in test)
+			foreach (string line in lines)
 			{
 				// Parsing fills the 30–90% band of the bar. For example, with 200 lines and i =
 				// 100: 30 + 60 / 200 * 100 = 60.
-				double perc = 30 + (60 * 1 / (double)test.Length * i);
-				workerGetUsageData.ReportProgress(Convert.ToInt16(perc), string.Format("Collecting usage log details ({0}/{1})...", i, test.Length));
+				double perc = 30 + (60 * 1 / (double)lines.Length * i);
+				workerGetUsageData.ReportProgress(Convert.ToInt16(perc), string.Format("Collecting usage log details ({0}/{1})...", i, lines.Length));
 
 				if (line.Length > 0)
 				{
@@ -197,7 +197,7 @@ namespace License_Manager.Views
 				_usageList = (List<usageInformation>)e.Result;
 				// Distinct works here because anonymous types compare by value, which gives one
 				// entry per feature name.
-				var features = _usageList.Select(features => new { featureName = features.featureName }).Distinct().ToList();
+				var features = _usageList.Select(usage => new { featureName = usage.featureName }).Distinct().ToList();
 				// "All" is the value that changeFilter treats as "no feature filter". A feature
 				// actually named "All" would be indistinguishable from it.
 				features.Insert(0, new { featureName="All"});
@@ -320,7 +320,7 @@ namespace License_Manager.Views
 				case eUsageType.statisticsTotal:
 
 					var stat = filteredCombinedList
-						.GroupBy(features => new { featureName = features.featureName, featureVersion = features.featureVersion })
+						.GroupBy(usage => new { featureName = usage.featureName, featureVersion = usage.featureVersion })
 						.Select(g => new
 						{
 							key = g.Key,
@@ -344,7 +344,7 @@ namespace License_Manager.Views
 
 				case eUsageType.statisticsYear:
 					var statYear = filteredCombinedList
-						.GroupBy(features => new { Year = features.dateOfTransaction.Year, featureName = features.featureName, featureVersion = features.featureVersion })
+						.GroupBy(usage => new { Year = usage.dateOfTransaction.Year, featureName = usage.featureName, featureVersion = usage.featureVersion })
 						.Select(g => new
 						{
 							key = g.Key,
@@ -372,7 +372,7 @@ namespace License_Manager.Views
 
 				case eUsageType.statisticsMonth:
 					var statMonth = filteredCombinedList
-						.GroupBy(features => new { Year = features.dateOfTransaction.Year, Month = features.dateOfTransaction.ToString("MMMM"), featureName = features.featureName, featureVersion = features.featureVersion })
+						.GroupBy(usage => new { Year = usage.dateOfTransaction.Year, Month = usage.dateOfTransaction.ToString("MMMM"), featureName = usage.featureName, featureVersion = usage.featureVersion })
 
 				.Select(g => new
 				{
@@ -402,7 +402,7 @@ namespace License_Manager.Views
 
 				case eUsageType.statisticsFeature:
 					var statFeature = filteredCombinedList
-						.GroupBy(features => new { feature = features.featureName, userName = features.userName })
+						.GroupBy(usage => new { feature = usage.featureName, userName = usage.userName })
 						.Select(g => new
 						{
 							key = g.Key,
@@ -428,7 +428,7 @@ namespace License_Manager.Views
 
 				case eUsageType.statisticsUser:
 					var statUser = filteredCombinedList
-						.GroupBy(features => new { userName = features.userName, featureName = features.featureName, featureVersion = features.featureVersion })
+						.GroupBy(usage => new { userName = usage.userName, featureName = usage.featureName, featureVersion = usage.featureVersion })
 						.Select(g => new
 						{
 							key = g.Key,
@@ -452,7 +452,7 @@ namespace License_Manager.Views
 
 				case eUsageType.statisticsHost:
 					var statHost = filteredCombinedList
-						.GroupBy(features => new { hostName = features.hostName, featureName = features.featureName, featureVersion = features.featureVersion, userName=features.userName })
+						.GroupBy(usage => new { hostName = usage.hostName, featureName = usage.featureName, featureVersion = usage.featureVersion, userName=usage.userName })
 						.Select(g => new
 						{
 							key = g.Key,

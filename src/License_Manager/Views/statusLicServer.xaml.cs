@@ -19,7 +19,7 @@ namespace License_Manager.Views
       this.InitializeComponent();
     }
 
-    private void button1_Click(object sender, RoutedEventArgs e)
+    private void btnRefresh_Click(object sender, RoutedEventArgs e)
     {
       List<licenseInformation> features = null;
       try
@@ -46,8 +46,8 @@ namespace License_Manager.Views
       }
       if (features != null)
       {
-        ListCollectionView features2 = new ListCollectionView(features);
-        gridFeatures.ItemsSource = features2;
+        ListCollectionView featuresView = new ListCollectionView(features);
+        gridFeatures.ItemsSource = featuresView;
       }
     }
   }

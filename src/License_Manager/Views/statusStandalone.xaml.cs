@@ -42,7 +42,7 @@ namespace License_Manager.Views
       if (License_Manager.Properties.Settings.Default.keepAlive) { _timer.Start(); }
 
       workerRequestLic.DoWork += new DoWorkEventHandler(workerRequestLic_DoWork);
-      workerRequestLic.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerRequestList_RunWorkerCompleted);
+      workerRequestLic.RunWorkerCompleted += new RunWorkerCompletedEventHandler(workerRequestLic_RunWorkerCompleted);
     }
 
     private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -118,7 +118,7 @@ namespace License_Manager.Views
     }
 
 
-    private void workerRequestList_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+    private void workerRequestLic_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
     {
       if (e.Error == null)
       {
@@ -170,10 +170,10 @@ namespace License_Manager.Views
           if (feature.errorRequesting == true)
           {
             // A feature missing from the new listing, or a failed listing, has nothing to copy to.
-            licenseInformation l = features?.Find(i => i.featureName == feature.featureName && i.featureVersion == feature.featureVersion);
-            if (l == null) { continue; }
-            l.errorRequesting = feature.errorRequesting;
-            l.errorRequestInfo = feature.errorRequestInfo;
+            licenseInformation currFeature = features?.Find(i => i.featureName == feature.featureName && i.featureVersion == feature.featureVersion);
+            if (currFeature == null) { continue; }
+            currFeature.errorRequesting = feature.errorRequesting;
+            currFeature.errorRequestInfo = feature.errorRequestInfo;
           }
         }
 
